@@ -7,7 +7,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
 using REPOConfig;
-using TelsaTor;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;

@@ -226,12 +226,11 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
     }
 
+    /// <summary>
+    /// Only copied from transform to transform here, so it holds no components.
+    /// </summary>
     public struct Quaternion
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
     }
 
     public static class Mathf
