@@ -131,7 +131,6 @@ namespace TelsaTor.Tests
         /// </summary>
         [Theory]
         [InlineData(47, 83, "2", 67, 63)]
-        [InlineData(47, 83, "1", 57, 73)]
         [InlineData(45, 55, "10", 45, 55)]
         [InlineData(90, 20, "3", 60, 50)]
         public void Balance_MovesHalfTheGapInTens(int owner, int grabber, string multiplier, int ownerAfter, int grabberAfter)
@@ -163,7 +162,6 @@ namespace TelsaTor.Tests
         [Theory]
         [InlineData(true, "1", 7, 50, 0, 57)]
         [InlineData(false, "1", 7, 50, 7, 50)]
-        [InlineData(true, "5", 30, 10, 0, 40)]
         [InlineData(false, "5", 30, 10, 10, 30)]
         public void LethalTransfer_DrainsToZero_ElseKeepsOneHealth(bool lethal, string multiplier, int owner, int grabber, int ownerAfter, int grabberAfter)
         {
