@@ -48,7 +48,7 @@ namespace TelsaTor.Example
         /// <summary>
         /// Lists the plugins loaded before this one, then loads it as BepInEx does.
         /// </summary>
-        public TelsaTorPlugin Load(IEnumerable<string> loadedBefore)
+        public void Load(IEnumerable<string> loadedBefore)
         {
             foreach (string guid in loadedBefore)
             {
@@ -60,7 +60,6 @@ namespace TelsaTor.Example
                 Metadata = typeof(TelsaTorPlugin).GetCustomAttribute<BepInPlugin>(),
                 Instance = Plugin
             };
-            return Plugin;
         }
 
         /// <summary>
