@@ -23,7 +23,10 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
-            Reload();
+            if (File.Exists(configPath))
+            {
+                Reload();
+            }
         }
 
         public string ConfigFilePath { get; }
@@ -60,17 +63,11 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>
-        /// Reads the file's values again for the Bind calls to come; with no file there are none,
-        /// and settings keep their defaults.
+        /// Reads the file's values again for the Bind calls to come; a missing file throws.
         /// </summary>
         public void Reload()
         {
             _fileValues.Clear();
-            if (!File.Exists(ConfigFilePath))
-            {
-                return;
-            }
-
             string section = string.Empty;
             foreach (string rawLine in File.ReadAllLines(ConfigFilePath))
             {
