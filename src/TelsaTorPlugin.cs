@@ -246,16 +246,16 @@ namespace TelsaTor
         }
 
         /// <summary>
-        /// Clear runs first so the in-memory entries are dropped along with the file.
+        /// Clear runs first so the in-memory entries are dropped along with the file's contents.
         /// </summary>
         private void ResetConfigFileToDefaults(string configPath)
 {
     Config.Clear();
     if (System.IO.File.Exists(configPath))
     {
-        System.IO.File.Delete(configPath);
+        System.IO.File.WriteAllText(configPath, string.Empty);
     }
-    Config.Reload(); // 让绑定重读磁盘（删掉文件 → 全部默认值）
+    Config.Reload(); // 让绑定重读磁盘（清空文件 → 全部默认值）
 }
 
         private bool IsFeatureEnabled()
