@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
@@ -9,6 +10,7 @@ using REPOConfig;
 using TelsaTor.Example;
 using TelsaTor.I18N;
 using UnityEngine;
+using UnityEngine.Localization.Settings;
 using Xunit;
 
 // The plugin's state is static (its Instance, Harmony's patches, the locale cache): one test at a time.
@@ -247,6 +249,22 @@ namespace TelsaTor.Tests
             Load(plugin);
 
             Assert.Equal(chinese, TelsaTorPlugin.UseChinese());
+        }
+
+        /// <summary>
+        /// On the first read in a process, the game's own locale counts before Unity has selected one.
+        /// </summary>
+        [Fact]
+        public void DisplayLanguage_FollowsTheGamesOwnLocale_OnTheFirstRead()
+        {
+            typeof(LanguageDetector).GetField("_reflectionResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(LanguageDetector).GetField("_localeIdentifierProp", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            _host.SetLocale("zh-CN");
+            LocalizationSettings.SelectedLocale = null;
+
+            Load();
+
+            Assert.True(TelsaTorPlugin.UseChinese());
         }
 
         [Theory]

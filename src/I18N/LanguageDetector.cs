@@ -143,16 +143,16 @@ namespace TelsaTor.I18N
 
         /// <summary>
         /// Uses the Identifier and Code properties cached by ResolveReflectionCache. Until that has
-        /// run, or when they were not found, it returns null for any locale.
+        /// run, or when they were not found, it looks them up on the locale's own type.
         /// </summary>
         private static string ReadLocaleCode(object locale)
         {
             if (locale == null) return null;
             try
             {
-                var identifier = _localeIdentifierProp?.GetValue(locale, null);
+                var identifier = (_localeIdentifierProp ?? locale.GetType().GetProperty("Identifier"))?.GetValue(locale, null);
                 if (identifier == null) return null;
-                return _identifierCodeProp?.GetValue(identifier, null) as string;
+                return (_identifierCodeProp ?? identifier.GetType().GetProperty("Code"))?.GetValue(identifier, null) as string;
             }
             catch
             {
