@@ -36,8 +36,8 @@ namespace TelsaTor.I18N
             }
             // 回退到 BepInEx 插件关键词
             return DetectDefault(
-                (IEnumerable<string>)DefaultChineseKeywords,
-                (IEnumerable<string>)DefaultChineseEnvironmentPluginGuids);
+                DefaultChineseKeywords,
+                DefaultChineseEnvironmentPluginGuids);
         }
 
         /// <summary>
