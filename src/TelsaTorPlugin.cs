@@ -557,9 +557,8 @@ private int GetConfiguredTransferAmount()
                 // heals the receiver by 7 and loses 7.
                 if (donorHealth <= 10)
                 {
-                    int fullTransfer = donorHealth;
-                    receiverAvatar.playerHealth.HealOther(fullTransfer, true);
-                    donorAvatar.playerHealth.HurtOther(fullTransfer, Vector3.zero);
+                    receiverAvatar.playerHealth.HealOther(donorHealth, true);
+                    donorAvatar.playerHealth.HurtOther(donorHealth, Vector3.zero);
                     if (notifyDonor)
                     {
                         donorAvatar.HealedOther();
