@@ -621,8 +621,8 @@ private int GetConfiguredTransferAmount()
         /// </summary>
         private static int GetBalanceTransferAmount(int healthDifference, int maxTransferAmount)
         {
-            int measuredHealthDifference = healthDifference / 2;
-            return NormalizeTransferAmount(Math.Min(maxTransferAmount, measuredHealthDifference));
+            int halfHealthDifference = healthDifference / 2;
+            return NormalizeTransferAmount(Math.Min(maxTransferAmount, halfHealthDifference));
         }
 
         /// <summary>
